@@ -1,0 +1,20 @@
+namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
+{
+    //
+    // SUMMARY
+    //
+    // The goal here is to ensure Windows App SDK components are explicitly loaded in the app process, as early as possible.
+    //
+
+    internal class AutoInitialize
+    {
+        internal static void AccessWindowsAppSDK()
+        {
+            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", System.AppContext.BaseDirectory);
+            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", System.Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            // The loader reads these two variables, so they must be set before this call; the PID
+            // value ties the base directory to this process only.
+            NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
+        }
+    }
+}
