@@ -53,8 +53,8 @@ public sealed class MapClient : IAsyncDisposable
         try
         {
             var body = await _obex.GetAsync([
-                ObexHeader.AsciiZ(ObexHi.Type, "x-bt/MAP-msg-listing"),
-                ObexHeader.Unicode(ObexHi.Name, folder),
+                ObexHeader.AsciiZ(ObexHeaderId.Type, "x-bt/MAP-msg-listing"),
+                ObexHeader.Unicode(ObexHeaderId.Name, folder),
                 new AppParameters().Add(Tag.MaxListCount, maxCount).Add(Tag.SubjectLength, (byte)255).ToHeader(),
             ], ct).ConfigureAwait(false);
 
@@ -72,8 +72,8 @@ public sealed class MapClient : IAsyncDisposable
         try
         {
             var body = await _obex.GetAsync([
-                ObexHeader.AsciiZ(ObexHi.Type, "x-bt/message"),
-                ObexHeader.Unicode(ObexHi.Name, handle),
+                ObexHeader.AsciiZ(ObexHeaderId.Type, "x-bt/message"),
+                ObexHeader.Unicode(ObexHeaderId.Name, handle),
                 new AppParameters().Add(Tag.Attachment, (byte)0).Add(Tag.Charset, CharsetUtf8).ToHeader(),
             ], ct).ConfigureAwait(false);
             return BMessage.Parse(System.Text.Encoding.UTF8.GetString(body));
@@ -89,13 +89,13 @@ public sealed class MapClient : IAsyncDisposable
         {
             var message = BMessage.BuildSms(recipient, text);
             var reply = await _obex.PutAsync([
-                ObexHeader.AsciiZ(ObexHi.Type, "x-bt/message"),
-                ObexHeader.Unicode(ObexHi.Name, "outbox"),
+                ObexHeader.AsciiZ(ObexHeaderId.Type, "x-bt/message"),
+                ObexHeader.Unicode(ObexHeaderId.Name, "outbox"),
                 new AppParameters().Add(Tag.Transparent, (byte)0).Add(Tag.Retry, (byte)1).Add(Tag.Charset, CharsetUtf8).ToHeader(),
             ], System.Text.Encoding.UTF8.GetBytes(message), ct).ConfigureAwait(false);
 
             // Returns null when the reply carries no Name header.
-            var handle = reply.Find(ObexHi.Name)?.AsUnicode();
+            var handle = reply.Find(ObexHeaderId.Name)?.AsUnicode();
             Log.Info(Area, "SMS handed to phone, handle " + (handle ?? "none"));
             return handle;
         }
