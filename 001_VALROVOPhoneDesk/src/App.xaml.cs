@@ -37,7 +37,7 @@ public partial class App : Application
         UnhandledException += (_, e) => Log.Error(nameof(App), "Unhandled", e.Exception);
     }
 
-    protected override void OnLaunched(LaunchActivatedEventArgs args)
+    protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
         // Must run before anything that marshals through _dispatcher; activations and notification
         // clicks are dropped while it is null.

@@ -38,8 +38,9 @@ public static class LinkRegistration
                 using (var icon = k.CreateSubKey("DefaultIcon")) icon.SetValue(null, $"\"{exe}\",0");
                 using (var cmd = k.CreateSubKey(@"shell\open\command")) cmd.SetValue(null, command);
             }
-            // The mhsphone scheme leads to the same handler.
-            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\mhsphone"))
+            // The mhsphone and valrovo-phone schemes lead to the same handler.
+            foreach (var scheme in new[] { "mhsphone", "valrovo-phone" })
+            using (var k = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{scheme}"))
             {
                 k.SetValue(null, "URL:VALROVO PhoneDesk");
                 k.SetValue("URL Protocol", "");
@@ -76,6 +77,7 @@ public static class LinkRegistration
             // can run more than once.
             Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\{ProgId}", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\mhsphone", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\valrovo-phone", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Example Labs\PhoneDesk", false);
             using var reg = Registry.CurrentUser.OpenSubKey(@"Software\RegisteredApplications", true);
             reg?.DeleteValue("VALROVO PhoneDesk", false);

@@ -52,7 +52,7 @@ public sealed partial class ConversationItem : ObservableObject
         Title = name ?? Number;
         Initials = Format.Initials(name ?? string.Empty);
         // Newlines become spaces so the preview stays on one line.
-        Preview = (last.Direction == MessageDirection.Outgoing ? "You: " : string.Empty) + last.Text.Replace('\n', ' ');
+        Preview = (last.Direction == MessageDirection.Sent ? "You: " : string.Empty) + last.Text.Replace('\n', ' ');
         When = Format.When(last.Timestamp);
         LastTime = last.Timestamp;
     }

@@ -94,7 +94,7 @@ public sealed class MessageItem
         _ => string.Empty,
     };
 
-    public bool IsOutgoing => Message.Direction == MessageDirection.Outgoing;
+    public bool IsOutgoing => Message.Direction == MessageDirection.Sent;
 
     public HorizontalAlignment Align => IsOutgoing ? HorizontalAlignment.Right : HorizontalAlignment.Left;
 

@@ -142,13 +142,13 @@ public sealed partial class MainViewModel : ObservableObject
         if (_demo)
         {
             Phones.Clear();
-            Phones.Add(new PairedPhone("demo", "Galaxy A55", false, PhoneKind.Android));
+            Phones.Add(new PairedPhone("demo", "Galaxy A55", false, PhoneKind.AndroidApp));
             SelectedPhone = Phones[0];
             return;
         }
         try
         {
-            var connected = Hub.Devices.Select(d => new PairedPhone(d.Id, d.Name, false, PhoneKind.Android));
+            var connected = Hub.Devices.Select(d => new PairedPhone(d.Id, d.Name, false, PhoneKind.AndroidApp));
             var found = await BluetoothPhones.GetPairedPhonesAsync();
             var all = connected.Concat(found).ToList();
             var selectedId = SelectedPhone?.Id;
@@ -193,7 +193,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             connection = new DemoPhone(Store);
         }
-        else if (SelectedPhone.Kind == PhoneKind.Android)
+        else if (SelectedPhone.Kind == PhoneKind.AndroidApp)
         {
             connection = new AndroidSession(Hub, Store, SelectedPhone);
         }
@@ -239,7 +239,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public async Task ForgetSelectedAndroidAsync()
     {
-        if (SelectedPhone is not { Kind: PhoneKind.Android } phone) return;
+        if (SelectedPhone is not { Kind: PhoneKind.AndroidApp } phone) return;
 
         // The phone is disconnected before it is forgotten, so the hub isn't asked to drop a
         // device that is still in use.
@@ -364,7 +364,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Tones go out only during a connected call, for a single character, and only when the
         // connection supports DTMF. The digit is still added to DialNumber either way.
-        if (IsInCall && _call.State == CallState.Connected && digit.Length == 1)
+        if (IsInCall && _call.State == CallState.Active && digit.Length == 1)
         {
             var connection = Connection;
             if (connection is not null && connection.SupportsDtmf)
@@ -489,8 +489,8 @@ public sealed partial class MainViewModel : ObservableObject
             CallState.Incoming => "Incoming call",
             CallState.Dialing => "Calling…",
             CallState.Alerting => "Ringing…",
-            CallState.Connected when _call.ConnectedAt is { } start => Format.Duration(DateTimeOffset.Now - start),
-            CallState.Connected => "Connected",
+            CallState.Active when _call.ConnectedAt is { } start => Format.Duration(DateTimeOffset.Now - start),
+            CallState.Active => "Connected",
             _ => string.Empty,
         };
     }
