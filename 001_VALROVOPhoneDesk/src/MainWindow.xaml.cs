@@ -98,9 +98,15 @@ public sealed partial class MainWindow : Window
         if (_shutDown) return;
         args.Cancel = true;
         _ringing?.Close();
-        await Vm.ShutdownAsync();
-        Notifications.Shutdown();
-        _shutDown = true;
-        Close();
+        try
+        {
+            await Vm.ShutdownAsync();
+        }
+        finally
+        {
+            Notifications.Shutdown();
+            _shutDown = true;
+            Close();
+        }
     }
 }

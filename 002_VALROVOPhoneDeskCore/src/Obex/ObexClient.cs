@@ -73,14 +73,14 @@ public sealed class ObexClient(Stream stream) : IAsyncDisposable
         }
     }
 
-    /// <summary>Says goodbye; a link that is already gone is left at that.</summary>
+    /// <summary>Says goodbye; a link that is already gone, or a phone that doesn't answer, is left at that.</summary>
     public async Task DisconnectAsync()
     {
         try
         {
-            await RequestAsync(ObexOpcode.Disconnect, [], [], CancellationToken.None).ConfigureAwait(false);
+            await RequestAsync(ObexOpcode.Disconnect, [], [], CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(3)).ConfigureAwait(false);
         }
-        catch (Exception e) when (e is IOException or ObjectDisposedException)
+        catch (Exception e) when (e is IOException or ObjectDisposedException or TimeoutException)
         {
             Log.Warn(Area, "Disconnect: " + e.Message);
         }
