@@ -1,8 +1,8 @@
 // Stand-in for the PhoneDesk companion app on an Android phone, the device this machine lacks.
 // It connects to a hub's port on this machine, pairs with a code or says hello with its key, then
 // acts as the phone: it answers dial / answer / hangup with call states, acknowledges sms with
-// sms-sent (ok unless told to refuse), answers ping with pong, and sends an incoming call,
-// sms-received or status when a test asks.
+// sms-sent (ok unless told to refuse), answers ping with pong, and sends an incoming call or
+// sms-received when a test asks.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -51,9 +51,6 @@ public sealed class StubCompanionApp : IAsyncDisposable
 
     public Task ReceiveSmsAsync(string number, string? name, string text, DateTimeOffset time)
         => SendAsync(new JsonObject { ["type"] = "sms-received", ["number"] = number, ["name"] = name, ["text"] = text, ["time"] = time.ToUnixTimeMilliseconds() });
-
-    public Task SendStatusAsync(int battery, int signal)
-        => SendAsync(new JsonObject { ["type"] = "status", ["battery"] = battery, ["signal"] = signal, ["service"] = true, ["roaming"] = false });
 
     public async ValueTask DisposeAsync()
     {

@@ -20,13 +20,6 @@ public sealed class ObexHeader(byte id, byte[] value)
     public static ObexHeader Unicode(byte id, string text)
         => new(id, text.Length == 0 ? [] : [.. Encoding.BigEndianUnicode.GetBytes(text), 0, 0]);
 
-    public static ObexHeader UInt32(byte id, uint value)
-    {
-        var bytes = new byte[4];
-        BinaryPrimitives.WriteUInt32BigEndian(bytes, value);
-        return new(id, bytes);
-    }
-
     public string AsUnicode() => Encoding.BigEndianUnicode.GetString(Value).TrimEnd('\0');
 
     /// <summary>Bytes this header takes on the wire.</summary>
