@@ -1,7 +1,7 @@
 // Stand-in for a Bluetooth phone's Handsfree Audio Gateway (HFP), the device this machine lacks.
 // It speaks the gateway's side of the AT command set over any Stream: the service level
 // connection, call and status indicators reported with +CIEV, RING and +CLIP for an incoming call,
-// and ATD / ATA / AT+CHUP / AT+VTS. Tests ring it and change its battery.
+// and ATD / ATA / AT+CHUP / AT+VTS. Tests ring it, call out from its keypad and change its battery.
 using System.Text;
 
 namespace VALROVO.PhoneDesk.Stubs;
@@ -35,6 +35,15 @@ public sealed class StubAudioGateway
     }
 
     public Task SetBatteryAsync(int level) => SetAsync("battchg", level);
+
+    /// <summary>An outgoing call as the phone reports it: set up, ringing out, then connected.</summary>
+    public async Task CallFromKeypadAsync()
+    {
+        await SetAsync("callsetup", 2);
+        await SetAsync("callsetup", 3);
+        await SetAsync("call", 1);
+        await SetAsync("callsetup", 0);
+    }
 
     private async Task RunAsync()
     {
@@ -72,10 +81,7 @@ public sealed class StubAudioGateway
         else if (command.StartsWith("ATD") && command.EndsWith(';') && !RefuseDial && Value("call") == 0)
         {
             await SendAsync("OK");
-            await SetAsync("callsetup", 2);
-            await SetAsync("callsetup", 3);
-            await SetAsync("call", 1);
-            await SetAsync("callsetup", 0);
+            await CallFromKeypadAsync();
             return;
         }
         else if (command == "ATA" && Value("callsetup") == 1)

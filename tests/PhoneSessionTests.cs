@@ -65,6 +65,9 @@ public class PhoneSessionTests
         Assert.Contains("ATD+15550102000;", gateway.Commands);
         Assert.Equal([CallState.Dialing, CallState.Alerting, CallState.Active], states.Take(3));
         await Assert.ThrowsAsync<PhoneConnectionException>(() => session.DialAsync("5550102000"));
+        await gateway.CallFromKeypadAsync();
+        await Loopback.Until(() => states.Count == 7);
+        Assert.Null(session.CurrentCall.Number);
     }
 
     [Fact]
