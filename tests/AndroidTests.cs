@@ -108,6 +108,20 @@ public class AndroidTests
     }
 
     [Fact]
+    public async Task AHandlerThatThrowsClosesTheLink()
+    {
+        var (hub, app) = await PairedAsync();
+        await using var _ = hub;
+        var channel = hub.ChannelFor("stub-phone")!;
+        channel.Received += (_, _) => throw new InvalidOperationException("handler failed");
+
+        await app.ReceiveSmsAsync("+15550103000", null, "Hi", DateTimeOffset.Now);
+
+        await Loopback.Until(() => !channel.IsOpen);
+        Assert.Null(hub.ChannelFor("stub-phone"));
+    }
+
+    [Fact]
     public async Task ForgettingADeviceDropsItAndClosesItsLink()
     {
         var (hub, app) = await PairedAsync();

@@ -105,6 +105,22 @@ public class PhoneSessionTests
     }
 
     [Fact]
+    public async Task AHandlerThatThrowsTurnsTheLinksOff()
+    {
+        var (session, gateway, messages) = await StartAsync();
+        await using var _session = session;
+        await Loopback.Until(() => session.MessagesState == LinkState.Connected);
+        session.CallChanged += _ => throw new InvalidOperationException("handler failed");
+        session.MessageReceived += _ => throw new InvalidOperationException("handler failed");
+
+        await gateway.RingAsync("+15550102000");
+        messages!.Deliver("+15550102000", null, "New one");
+
+        await Loopback.Until(() => (session.CallsState, session.MessagesState) == (LinkState.Off, LinkState.Off));
+        Assert.NotNull(session.CallsProblem);
+    }
+
+    [Fact]
     public async Task APhoneWithoutMessageAccessStillCalls()
     {
         var (session, _, _) = await StartAsync(withMessages: false);

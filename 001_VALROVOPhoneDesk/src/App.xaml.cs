@@ -66,7 +66,17 @@ public partial class App : Application
 
     private static async Task StartAsync()
     {
-        await Vm.InitializeAsync();
+        try
+        {
+            await Vm.InitializeAsync();
+        }
+        catch (Exception ex)
+        {
+            // A failed start (the data folder can't be written, the phone can't be reached) is
+            // logged and shown on the Phone page; the app runs on without a phone.
+            Log.Error(nameof(App), "Start failed", ex);
+            Vm.Problem = ex.Message;
+        }
         if (IsDemo)
         {
             ShowDemoPage();

@@ -25,6 +25,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly CallLogStore _callLog;
     private readonly DispatcherQueueTimer _callTimer;
     private readonly bool _demo;
+    private readonly SemaphoreSlim _connectLock = new(1, 1);
 
     public MainViewModel(DispatcherQueue ui, string dataDirectory, bool demo = false)
     {
@@ -35,7 +36,7 @@ public sealed partial class MainViewModel : ObservableObject
         _callLog = new CallLogStore(Path.Combine(dataDirectory, "calls.json"));
         Store = new MessageStore(Path.Combine(dataDirectory, "messages.json"));
         Hub = new AndroidHub(dataDirectory, Environment.MachineName);
-        Hub.DevicePaired += device => OnUi(() => OnAndroidPairedAsync(device));
+        Hub.DevicePaired += device => OnUi(() => _ = Run(() => OnAndroidPairedAsync(device), e => Problem = e));
 
         // Demo mode seeds sample data and never starts the hub.
         if (demo) DemoPhone.Seed(Store, _callLog);
@@ -171,50 +172,60 @@ public sealed partial class MainViewModel : ObservableObject
 
     public async Task ConnectAsync()
     {
-        if (SelectedPhone is null)
+        // One connect at a time: a second one (a double click, or a phone that pairs meanwhile)
+        // waits, then replaces what the first one connected.
+        await _connectLock.WaitAsync();
+        try
         {
-            Problem = "Choose a phone first.";
-            return;
+            if (SelectedPhone is null)
+            {
+                Problem = "Choose a phone first.";
+                return;
+            }
+
+            // Settings are saved before connecting, so the choice is remembered even if the connection
+            // then fails.
+            _settings.PhoneId = SelectedPhone.Id;
+            _settings.PhoneName = SelectedPhone.Name;
+            JsonFile.Write(_settingsPath, _settings);
+
+            Problem = string.Empty;
+            // Any earlier connection is stopped before the new one is created, so two connections
+            // never raise events into this view model.
+            await StopConnectionAsync();
+
+            IPhoneConnection connection;
+            if (_demo)
+            {
+                connection = new DemoPhone(Store);
+            }
+            else if (SelectedPhone.Kind == PhoneKind.AndroidApp)
+            {
+                connection = new AndroidSession(Hub, Store, SelectedPhone);
+            }
+            else
+            {
+                var bluetooth = new PhoneSession(Store);
+                await bluetooth.StartAsync(SelectedPhone);
+                connection = bluetooth;
+            }
+
+            // Handlers are attached before Connection is set, and UpdateConnection runs last so the
+            // status reflects the new connection right away.
+            connection.StateChanged += () => OnUi(UpdateConnection);
+            connection.StatusChanged += _ => OnUi(UpdateConnection);
+            connection.CallChanged += c => OnUi(() => OnCallChanged(c));
+            connection.CallEnded += r => OnUi(() => OnCallEnded(r));
+            connection.MessageReceived += m => OnUi(() => Notifications.ShowMessage(m));
+            Connection = connection;
+            ConnectedPhone = SelectedPhone;
+            IsRunning = true;
+            UpdateConnection();
         }
-
-        // Settings are saved before connecting, so the choice is remembered even if the connection
-        // then fails.
-        _settings.PhoneId = SelectedPhone.Id;
-        _settings.PhoneName = SelectedPhone.Name;
-        JsonFile.Write(_settingsPath, _settings);
-
-        Problem = string.Empty;
-        // Any earlier connection is stopped before the new one is created, so two connections
-        // never raise events into this view model.
-        await StopConnectionAsync();
-
-        IPhoneConnection connection;
-        if (_demo)
+        finally
         {
-            connection = new DemoPhone(Store);
+            _connectLock.Release();
         }
-        else if (SelectedPhone.Kind == PhoneKind.AndroidApp)
-        {
-            connection = new AndroidSession(Hub, Store, SelectedPhone);
-        }
-        else
-        {
-            var bluetooth = new PhoneSession(Store);
-            await bluetooth.StartAsync(SelectedPhone);
-            connection = bluetooth;
-        }
-
-        // Handlers are attached before Connection is set, and UpdateConnection runs last so the
-        // status reflects the new connection right away.
-        connection.StateChanged += () => OnUi(UpdateConnection);
-        connection.StatusChanged += _ => OnUi(UpdateConnection);
-        connection.CallChanged += c => OnUi(() => OnCallChanged(c));
-        connection.CallEnded += r => OnUi(() => OnCallEnded(r));
-        connection.MessageReceived += m => OnUi(() => Notifications.ShowMessage(m));
-        Connection = connection;
-        ConnectedPhone = SelectedPhone;
-        IsRunning = true;
-        UpdateConnection();
     }
 
     public async Task DisconnectAsync()
@@ -618,7 +629,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The target index is the number of other conversations whose last message is newer. For
         // example, if the list is 10:05, 10:00, 09:00 and this conversation is now 10:02, the
         // target is 1, just after the 10:05 entry.
-        var target = Conversations.TakeWhile(c => c != conversation && c.LastTime > conversation.LastTime).Count();
+        var target = Conversations.Count(c => c != conversation && c.LastTime > conversation.LastTime);
         if (index != target)
         {
             // The selection is saved before the move and set again after it, so reordering the

@@ -102,7 +102,7 @@ public sealed class AndroidChannel : IAsyncDisposable
                 Received?.Invoke(this, message);
             }
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or InvalidDataException or ObjectDisposedException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Log.Warn(Area, $"{DeviceName} link closed: {ex.Message}");
         }

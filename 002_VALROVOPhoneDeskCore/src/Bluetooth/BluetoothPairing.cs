@@ -38,9 +38,10 @@ public static class BluetoothPairing
         return paired.Any(d => NameMatches(d.Name, name));
     }
 
-    /// <summary>Pairs with the named phone. Both sides confirm a matching passkey;
-    /// the user confirms on the phone.</summary>
-    public static async Task PairAsync(string name, System.Threading.CancellationToken ct = default)
+    /// <summary>Pairs with the named phone; the user confirms on the phone. A passkey goes to
+    /// <paramref name="confirmPin"/>, which shows it for the user to compare with the phone's or
+    /// type there, and says whether they confirmed; without it, a passkey pairing is declined.</summary>
+    public static async Task PairAsync(string name, Func<string, Task<bool>>? confirmPin = null, System.Threading.CancellationToken ct = default)
     {
         if (await IsPairedAsync(name))
         {
@@ -58,7 +59,16 @@ public static class BluetoothPairing
         Log.Info(Area, $"Pairing with {info.Name}");
 
         DeviceInformationCustomPairing custom = info.Pairing.Custom;
-        custom.PairingRequested += (_, args) => args.Accept();
+        custom.PairingRequested += async (_, args) =>
+        {
+            if (args.PairingKind == DevicePairingKinds.ConfirmOnly)
+            {
+                args.Accept();
+                return;
+            }
+            using var deferral = args.GetDeferral();
+            if (confirmPin is not null && await confirmPin(args.Pin)) args.Accept();
+        };
 
         DevicePairingResult result = await custom.PairAsync(
             DevicePairingKinds.ConfirmOnly | DevicePairingKinds.DisplayPin | DevicePairingKinds.ConfirmPinMatch,

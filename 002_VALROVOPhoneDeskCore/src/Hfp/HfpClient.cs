@@ -124,7 +124,7 @@ public sealed partial class HfpClient(Stream stream) : IAsyncDisposable
                 }
             }
         }
-        catch (Exception e) when (e is IOException or ObjectDisposedException or OperationCanceledException)
+        catch (Exception e)
         {
             Log.Warn(Area, "Link closed: " + e.Message);
         }

@@ -104,9 +104,16 @@ public sealed class MapClient : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // Disconnect goes out before the stream is released, while it can still carry the request.
-        await _obex.DisconnectAsync().ConfigureAwait(false);
-        await _obex.DisposeAsync().ConfigureAwait(false);
-        _lock.Dispose();
+        // Disconnect goes out before the stream is released, while it can still carry the request;
+        // the stream and lock are released even when the link has dropped and the request fails.
+        try
+        {
+            await _obex.DisconnectAsync().ConfigureAwait(false);
+        }
+        finally
+        {
+            await _obex.DisposeAsync().ConfigureAwait(false);
+            _lock.Dispose();
+        }
     }
 }
