@@ -5,9 +5,9 @@ using VALROVO.PhoneDesk.Core.Diagnostics;
 namespace VALROVO.PhoneDesk.Core.Android;
 
 /// <summary>
-/// One live control connection to a paired phone (plan §3.4): newline-delimited JSON objects
-/// read from the stream and handed to whoever subscribed. Heartbeat and protocol-level handling live with
-/// the brokers, not here.
+/// One live control connection to a paired phone: newline-delimited JSON objects
+/// read from the stream and handed to whoever subscribed. Heartbeat and protocol-level handling live in
+/// AndroidHub and AndroidSession, not here.
 /// </summary>
 public sealed class AndroidChannel : IAsyncDisposable
 {

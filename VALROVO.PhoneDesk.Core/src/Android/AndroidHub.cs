@@ -9,7 +9,7 @@ using VALROVO.PhoneDesk.Core.Diagnostics;
 namespace VALROVO.PhoneDesk.Core.Android;
 
 /// <summary>
-/// Where Android phones reach this PC over Wi-Fi (plan §3.4): it listens on a TCP port, pairs a
+/// Where Android phones reach this PC over Wi-Fi: it listens on a TCP port, pairs a
 /// phone that brings the code of the current offer, lets a paired phone in with its key, and keeps
 /// one live <see cref="AndroidChannel"/> per device, pinging it and closing it when it goes quiet.
 /// </summary>

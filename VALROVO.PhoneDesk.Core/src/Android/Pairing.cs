@@ -6,7 +6,7 @@ using VALROVO.PhoneDesk.Core.Diagnostics;
 namespace VALROVO.PhoneDesk.Core.Android;
 
 /// <summary>
-/// A paired Android device (plan §3.4).
+/// A paired Android device.
 /// </summary>
 /// <param name="Id">Stable phone id the phone reports in <c>hello</c>.</param>
 /// <param name="Name">Human-readable name (e.g. "Pixel 8 (Android 15)").</param>
@@ -15,7 +15,7 @@ namespace VALROVO.PhoneDesk.Core.Android;
 public sealed record AndroidDevice(string Id, string Name, string KeyHash, DateTimeOffset PairedAt);
 
 /// <summary>
-/// A pairing offer to be shown as a QR code (plan §3.5), with its expiry.
+/// A pairing offer to be shown as a QR code, with its expiry.
 /// </summary>
 /// <param name="Uri">The string to render as the QR code.</param>
 /// <param name="Code">The pairing code (shown alongside the QR as a fallback).</param>
@@ -23,7 +23,7 @@ public sealed record AndroidDevice(string Id, string Name, string KeyHash, DateT
 public sealed record PairingOffer(string Uri, string Code, DateTimeOffset ExpiresAt);
 
 /// <summary>
-/// The pairing side of the hub (plan §3.5): one offer at a time with its code, the link key a
+/// The pairing side of the hub: one offer at a time with its code, the link key a
 /// paired phone gets, and the paired devices in android-devices.json (the key's hash only).
 /// </summary>
 internal sealed class AndroidPairing
