@@ -61,7 +61,7 @@ public partial class App : Application
         if (!IsDemo) _ = Task.Run(AppUpdates.RunAsync);
         // Handles the link or notification that started this first instance, after Vm and
         // MainWindow exist.
-        HandleActivation(Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().GetActivatedEventArgs());
+        HandleActivation(AppInstance.GetCurrent().GetActivatedEventArgs());
     }
 
     private static async Task StartAsync()
@@ -112,26 +112,26 @@ public partial class App : Application
 
     // A second launch (task-pane "Open", or a second valrovo-phone:// link) activates the running
     // instance instead of starting another. Marshal to the UI thread and surface the window.
-    public static void OnActivatedByAnotherInstance(Microsoft.Windows.AppLifecycle.AppActivationArguments args)
+    public static void OnActivatedByAnotherInstance(AppActivationArguments args)
         => _dispatcher?.TryEnqueue(() =>
         {
             MainWindow?.BringToFront();
             HandleActivation(args);
         });
 
-    private static void HandleActivation(Microsoft.Windows.AppLifecycle.AppActivationArguments args)
+    private static void HandleActivation(AppActivationArguments args)
     {
         // First launch arrives as a command line (LaunchActivatedEventArgs), a second launch as a
         // protocol/URI activation — valrovo-phone://call?number=...&ref=... | valrovo-phone://sms?number=...&body=...
         var raw = args.Kind switch
         {
-            Microsoft.Windows.AppLifecycle.ExtendedActivationKind.Launch => (args.Data as ILaunchActivatedEventArgs)?.Arguments,
-            Microsoft.Windows.AppLifecycle.ExtendedActivationKind.Protocol => (args.Data as IProtocolActivatedEventArgs)?.Uri?.AbsoluteUri,
+            ExtendedActivationKind.Launch => (args.Data as ILaunchActivatedEventArgs)?.Arguments,
+            ExtendedActivationKind.Protocol => (args.Data as IProtocolActivatedEventArgs)?.Uri?.AbsoluteUri,
             _ => null,
         };
         // Checked after raw is computed because notification activations yield null there and must
         // not reach link parsing.
-        if (args.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.AppNotification
+        if (args.Kind == ExtendedActivationKind.AppNotification
             && args.Data is AppNotificationActivatedEventArgs notif)
         {
             OnNotificationInvoked(notif);

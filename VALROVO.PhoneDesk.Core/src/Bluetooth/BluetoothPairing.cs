@@ -41,7 +41,7 @@ public static class BluetoothPairing
     /// <summary>Pairs with the named phone; the user confirms on the phone. A passkey goes to
     /// <paramref name="confirmPin"/>, which shows it for the user to compare with the phone's or
     /// type there, and says whether they confirmed; without it, a passkey pairing is declined.</summary>
-    public static async Task PairAsync(string name, Func<string, Task<bool>>? confirmPin = null, System.Threading.CancellationToken ct = default)
+    public static async Task PairAsync(string name, Func<string, Task<bool>>? confirmPin = null, CancellationToken ct = default)
     {
         if (await IsPairedAsync(name))
         {
@@ -55,7 +55,7 @@ public static class BluetoothPairing
 
         DeviceInformation? info = await FindAsync(name, ct)
             ?? throw new PhoneConnectionException(
-                $"The PC couldn't find the phone over Bluetooth. Keep the phone close to the PC and try again.");
+                "The PC couldn't find the phone over Bluetooth. Keep the phone close to the PC and try again.");
         Log.Info(Area, $"Pairing with {info.Name}");
 
         DeviceInformationCustomPairing custom = info.Pairing.Custom;
@@ -81,7 +81,7 @@ public static class BluetoothPairing
             {
                 DevicePairingResultStatus.ConnectionRejected or DevicePairingResultStatus.AuthenticationTimeout
                     or DevicePairingResultStatus.PairingCanceled or DevicePairingResultStatus.RejectedByHandler
-                    => $"Pairing wasn't confirmed. Tap Pair on the phone when it asks.",
+                    => "Pairing wasn't confirmed. Tap Pair on the phone when it asks.",
                 DevicePairingResultStatus.NotReadyToPair => "The phone wasn't ready. Try again.",
                 _ => $"Bluetooth pairing failed ({result.Status}).",
             });
@@ -91,7 +91,7 @@ public static class BluetoothPairing
     /// <summary>Watches for an unpaired classic Bluetooth device with the given name
     /// that can pair. Null if none turns up before the search time runs out or the
     /// token is cancelled.</summary>
-    private static async Task<DeviceInformation?> FindAsync(string name, System.Threading.CancellationToken ct)
+    private static async Task<DeviceInformation?> FindAsync(string name, CancellationToken ct)
     {
         var found = new TaskCompletionSource<DeviceInformation?>(TaskCreationOptions.RunContinuationsAsynchronously);
         var seen = new Dictionary<string, DeviceInformation>();
@@ -123,7 +123,7 @@ public static class BluetoothPairing
         watcher.Start();
         try
         {
-            using CancellationTokenSource timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+            using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(SearchTime);
             using var reg = timeout.Token.Register(() => found.TrySetResult(null));
             return await found.Task.ConfigureAwait(false);

@@ -101,6 +101,6 @@ public sealed class MessageItem
     public Brush Background => (Brush)Application.Current.Resources[IsOutgoing ? "BrandOrangeBrush" : "CardBackgroundFillColorSecondaryBrush"];
 
     public Brush Foreground => IsOutgoing
-        ? new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.White)
+        ? new SolidColorBrush(Microsoft.UI.Colors.White)
         : (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"];
 }

@@ -13,7 +13,6 @@ using VALROVO.PhoneDesk.Core.Phone;
 using VALROVO.PhoneDesk.Core.Storage;
 using VALROVO.PhoneDesk.Services;
 using Windows.UI;
-using AndroidHub = VALROVO.PhoneDesk.Core.Android.AndroidHub;
 
 namespace VALROVO.PhoneDesk.ViewModels;
 
