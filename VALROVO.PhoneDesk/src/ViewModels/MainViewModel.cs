@@ -148,9 +148,9 @@ public sealed partial class MainViewModel : ObservableObject
         }
         try
         {
-            var connected = Hub.Devices.Select(d => new PairedPhone(d.Id, d.Name, false, PhoneKind.AndroidApp));
-            var found = await BluetoothPhones.GetPairedPhonesAsync();
-            var all = connected.Concat(found).ToList();
+            var android = Hub.Devices.Select(d => new PairedPhone(d.Id, d.Name, false, PhoneKind.AndroidApp));
+            var bluetooth = await BluetoothPhones.GetPairedPhonesAsync();
+            var all = android.Concat(bluetooth).ToList();
             var selectedId = SelectedPhone?.Id;
             Phones.Clear();
             foreach (var phone in all) Phones.Add(phone);
